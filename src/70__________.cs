@@ -166,7 +166,7 @@ namespace JieHu
         }
 
         /// <summary>颜色键：ACI 取索引，真彩取 1000000+rgb，其余为 0</summary>
-        static int Key(Autodesk.AutoCAD.Colors.Color c)
+        internal static int Key(Autodesk.AutoCAD.Colors.Color c)
         {
             if (c == null) return 0;
             if (c.IsByAci) return c.ColorIndex;
@@ -175,7 +175,7 @@ namespace JieHu
             if (c.IsByColor) return 1000000 + ((c.Red << 16) | (c.Green << 8) | c.Blue);
             return 0;
         }
-        static int ColorOf(Entity e, Dictionary<string, int> layerColor)
+        internal static int ColorOf(Entity e, Dictionary<string, int> layerColor)
         {
             var c = e.Color;
             // A layer that is not found gives 0, which the rest of the code treats as having no

@@ -160,7 +160,7 @@ namespace JieHu
         public void Stat()
         {
             if (!Guard.Ok()) return;
-            S.Refresh(reassign: true);
+            S.Refresh(notify: true);
             Summary();
         }
 
@@ -185,7 +185,7 @@ namespace JieHu
         public void Generate()
         {
             if (!Guard.Ok()) return;
-            var s = S; if (s.M == null) s.Refresh(reassign: false);
+            var s = S; if (s.M == null) s.Refresh(notify: false);
             var ko = new PromptKeywordOptions("\n生成 [全部(A)/只出汇总表(Q)/只出签证单(W)]", "A Q W") { AllowNone = true };
             ko.Keywords.Default = "A";
             var kr = Ed.GetKeywords(ko);
@@ -257,7 +257,7 @@ namespace JieHu
             var p = AskPath("导出统计到", "Excel 文件|*.xlsx", true, def);
             if (string.IsNullOrEmpty(p)) return;
             // Recomputed only after a path is chosen, so cancelling the dialog costs nothing.
-            S.Refresh(reassign: true);
+            S.Refresh(notify: true);
             try { ExcelIO.Export(S.M, p, S.XlPath, S.S); Ed.WriteMessage("\n已导出：" + p); }
             catch (Exception ex) { Ed.WriteMessage("\n导出失败：" + ex.Message); }
         }
@@ -288,7 +288,7 @@ namespace JieHu
             if (s.M == null) s.Refresh();
             var cur = PickHousehold("\n点选目标户（户名/房屋/已归属的管线或标注）");
             if (cur == null) return;
-            s.SetCurrent(cur, jump: false);
+            s.SetCurrent(cur, false);
             Ed.WriteMessage("\n关联刷用法：单击 = 归入当前户（再点一次移出）\u3000Shift+单击 = 移出\n"
                 + "\u3000\u3000\u3000\u3000\u3000\u3000F = 划线批量归入\u3000E = 划线批量移出\u3000S = 换户（直接点别户户名也可）\u3000C = 确认本户\u3000回车/Esc = 结束\n"
                 + "\u3000\u3000\u3000\u3000\u3000\u3000点管线会连带它的标注和相连的无标注碎段；点标注会连带它所在的管线。");
@@ -328,9 +328,9 @@ namespace JieHu
                         // Selects whatever the two-point line crosses.
                         var sel = Ed.SelectFence(fence);
                         if (sel.Status != PromptStatus.OK) continue;
-                        // The fence call passes force false, while a single click below passes
-                        // force true when adding.
-                        int n0 = s.Assign(sel.Value.GetObjectIds(), cur, force: false, remove: rem);
+                        // The fence call passes toggle false, while a single click below passes
+                        // toggle true when adding.
+                        int n0 = s.Assign(sel.Value.GetObjectIds(), cur, toggle: false, removeOnly: rem);
                         Ed.WriteMessage($"\n划线{(rem ? "移出" : "归入")} {n0} 个对象。");
                         continue;
                     }
@@ -346,7 +346,7 @@ namespace JieHu
                 }
                 // Shift is read only when a UI exists. Without one a click never removes by Shift.
                 bool remove = Plugin.HasUi && (Control.ModifierKeys & Keys.Shift) != 0;
-                int n = s.Assign(new[] { r.ObjectId }, cur, force: !remove, remove: remove);
+                int n = s.Assign(new[] { r.ObjectId }, cur, toggle: !remove, removeOnly: remove);
                 if (n == 0) Ed.WriteMessage(remove ? "\n这个对象不属于当前户，无需移出。" : "\n这个对象不符合识别规则（可在「识别规则…」里拾取它作为样例）。");
                 else
                 {
@@ -423,7 +423,7 @@ namespace JieHu
         {
             if (!Guard.Ok()) return;
             // The model is refreshed without reassigning before split plans are made.
-            var s = S; s.Refresh(reassign: false);
+            var s = S; s.Refresh(notify: false);
             var ko = new PromptKeywordOptions("\n打断 [全部跨户管线(A)/点选一条(P)]", "A P") { AllowNone = true };
             ko.Keywords.Default = "A";
             var kr = Ed.GetKeywords(ko);

@@ -166,7 +166,7 @@ namespace JieHu
             return res;
         }
 
-        public (int, List<string>, int) LoadExcel(string path)
+        public (int Matched, List<string> Missing, int Rows) LoadExcel(string path)
         {
             var sheet = ExcelIO.Load(path);
             (int, List<string>) r;
@@ -441,7 +441,7 @@ namespace JieHu
             return null;
         }
 
-        public void SetCurrent(string hh, bool zoom)
+        public void SetCurrent(string hh, bool zoom = true)
         {
             Current = hh;
             if (zoom) ZoomTo(hh);

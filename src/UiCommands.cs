@@ -96,7 +96,7 @@ namespace JieHu
             if (s0 != null)
             {
                 // 打开时刷新一次，确保列表和着色与图纸一致
-                s0.Refresh(force: true);
+                s0.Refresh(notify: true);
                 // 若尚未识别过：先按当前图自动判断图层，再自动识别一次全图
                 if ((s0.W != null && s0.W.Labels.Count == 0)
                     || (s0.M != null && s0.M.H.Count > 0 && s0.M.H.Values.All(h => h.Labels.Count == 0 && h.Pipes.Count == 0)))
@@ -125,12 +125,12 @@ namespace JieHu
             else if (r.StringResult == "M")
             {
                 // Switching mode also turns colouring on, so the change is visible.
-                Display.Md = Display.Md == Display.Mode.ByHousehold ? Display.Mode.ByCheck : Display.Mode.ByHousehold;
+                Display.Md = Display.Md == Display.Mode.ByHousehold ? Display.Mode.ByStatus : Display.Mode.ByHousehold;
                 Display.On = true;
             }
             else return;
             var s = Session.Active; Display.EnsureLinetypes(s.Db);
-            if (s.M == null) s.Refresh(force: true); else Display.Update(s);
+            if (s.M == null) s.Refresh(notify: true); else Display.Update(s);
         }
 
         [CommandMethod("HGSET", CommandFlags.Modal)] // 兼容旧按钮/菜单，新入口是 HGRULE
@@ -182,7 +182,7 @@ namespace JieHu
             { s.Doc.SendStringToExecute("\x03\x03HGS A ", true, false, true); return; }
             if (after == RulesForm.Next.ExtractWindow)
             { s.Doc.SendStringToExecute("\x03\x03HGS W ", true, false, true); return; }
-            s.Refresh(force: true);
+            s.Refresh(notify: true);
         }
     }
 }
