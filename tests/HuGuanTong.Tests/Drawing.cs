@@ -60,7 +60,7 @@ namespace JieHu.Tests
 
         public ObjectId Circle(string layer, double x, double y, double r) => Add(new Circle(new Point3d(x, y, 0), Vector3d.ZAxis, r), layer);
 
-        public const string PipeL = "de160连接管", NameL = "新化粪池", HouseL = "JMD", WellL = "315井";
+        public string PipeL = "de160连接管", NameL = "新化粪池", HouseL = "JMD", SepticL = "新化粪池", WellL = "315井";
 
         /// <summary>
         /// One household at height y: a 10×8 house with its name, a DN110 pipe (colour 4) to a 2×2
@@ -73,7 +73,7 @@ namespace JieHu.Tests
             h.Name = Text(NameL, name, 5, y + 4);
             h.Pipe110 = Pline(PipeL, false, 4, 10, y + 4, 20, y + 4);
             h.Label110 = Text(PipeL, "DN110-" + World.Fmt(l110), 15, y + 5.2);
-            h.Septic = Rect(NameL, 20, y + 3, 22, y + 5);
+            h.Septic = Rect(SepticL, 20, y + 3, 22, y + 5);
             h.Pipe160 = Pline(PipeL, false, 3, 22, y + 4, 40, y + 4);
             h.Label160 = Text(PipeL, "DN160-" + World.Fmt(l160), 31, y + 5.2);
             h.Well = Circle(WellL, 40, y + 4, 0.4);
@@ -85,6 +85,25 @@ namespace JieHu.Tests
         {
             Pline("污水主管", false, 256, 42, -50, 42, 100);
             foreach (var (no, y) in nodes) { Circle("污水节点", 42, y, 0.5); Text("污水节点标注", no, 44, y + 1.5); }
+        }
+
+        public static string Hid(ObjectId name) => name.Handle.ToString();
+
+        public Tag TagOf(ObjectId id)
+        {
+            using (var tr = Db.TransactionManager.StartTransaction()) { var t = XD.Get((Entity)tr.GetObject(id, OpenMode.ForRead)); tr.Commit(); return t; }
+        }
+
+        public void SetTag(ObjectId id, Tag t)
+        {
+            using (var tr = Db.TransactionManager.StartTransaction()) { XD.EnsureApp(Db, tr); XD.Set(XD.OpenW(tr, id), t); tr.Commit(); }
+        }
+
+        /// <summary>Ledger metadata for a household, as HGI stores it.</summary>
+        public void Ledger(ObjectId name, double l110, double l160)
+        {
+            using (var tr = Db.TransactionManager.StartTransaction())
+            { Nod.SaveMeta(tr, Db, new HhMeta { Id = Hid(name), HasXl = true, Xl110 = l110, Xl160 = l160, XlRow = 1 }); tr.Commit(); }
         }
 
         public class Household { public ObjectId House, Name, Pipe110, Label110, Septic, Pipe160, Label160, Well; }
