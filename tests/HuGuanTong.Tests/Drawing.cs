@@ -49,6 +49,11 @@ namespace JieHu.Tests
             return Add(t, layer, aci);
         }
 
+        public void Erase(ObjectId id)
+        {
+            using (var tr = Db.TransactionManager.StartTransaction()) { tr.GetObject(id, OpenMode.ForWrite).Erase(); tr.Commit(); }
+        }
+
         public ObjectId Pline(string layer, bool closed, short aci, params double[] xy)
         {
             var p = new Polyline { Closed = closed };
