@@ -41,11 +41,12 @@ namespace JieHu.Tests
         }
 
         /// <summary>Text centred at (x, y), as the stand-in measures its box.</summary>
-        public ObjectId Text(string layer, string s, double x, double y, double h = 1.5, short aci = 256)
+        public ObjectId Text(string layer, string s, double x, double y, double h = 1.5, short aci = 256, double rot = 0)
         {
             var t = new DBText { TextString = s, Height = h };
-            var ext = t.GeometricExtents;
-            t.Position = new Point3d(x - (ext.MaxPoint.X - ext.MinPoint.X) / 2, y - h / 2, 0);
+            double w = t.GeometricExtents.MaxPoint.X - t.GeometricExtents.MinPoint.X;
+            t.Rotation = rot;
+            t.Position = new Point3d(x - (w / 2 * Math.Cos(rot) - h / 2 * Math.Sin(rot)), y - (w / 2 * Math.Sin(rot) + h / 2 * Math.Cos(rot)), 0);
             return Add(t, layer, aci);
         }
 
