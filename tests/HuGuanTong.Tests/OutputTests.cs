@@ -36,7 +36,7 @@ namespace JieHu.Tests
             var dir = NewDir();
             var res = Output.Run(s, s.M.Ordered.Take(1), dir, true, true);
             Assert.True(File.Exists(Path.Combine(dir, Output.SummaryName)));
-            var doc = Assert.Single(res.Files.Where(f => f.EndsWith(".docx")));
+            var doc = Assert.Single(res.Files, f => f.EndsWith(".docx"));
             var xml = Part(doc, "word/document.xml");
             Assert.DoesNotContain("{{", xml);
             Assert.Contains("1号", xml);
