@@ -422,7 +422,7 @@ namespace JieHu
         public void Split()
         {
             if (!Guard.Ok()) return;
-            // The model is refreshed without reassigning before split plans are made.
+            // The model is refreshed, without notifying the panel, before split plans are made.
             var s = S; s.Refresh(notify: false);
             var ko = new PromptKeywordOptions("\n打断 [全部跨户管线(A)/点选一条(P)]", "A P") { AllowNone = true };
             ko.Keywords.Default = "A";

@@ -127,9 +127,9 @@ namespace JieHu.Tests
             var d = new Drawing();
             var a = d.House("1号", 0);
             var outp = new StringWriter(); var old = Console.Out; Console.SetOut(outp);
-            try { new CoreCommands().Scan(); new CoreCommands().AutoLayers(); }
+            try { new CoreCommands().Scan(); new CoreCommands().AutoLayers(); new LicenseCommands().Login(); }
             finally { Console.SetOut(old); }
-            Assert.Equal("\n户管通未授权：未登录。请在 AutoCAD 中输入 HGLOGIN 登录土木9527账号。\n户管通未授权：未登录。请在 AutoCAD 中输入 HGLOGIN 登录土木9527账号。", outp.ToString());
+            Assert.Equal("\n户管通未授权：未登录。请在 AutoCAD 中输入 HGLOGIN 登录土木9527账号。\n户管通未授权：未登录。请在 AutoCAD 中输入 HGLOGIN 登录土木9527账号。\n未授权：未登录", outp.ToString());
             Assert.Null(d.TagOf(a.Label110));
             using (var tr = d.Db.TransactionManager.StartTransaction()) { Assert.Null(Nod.GetString(tr, d.Db, "SETTINGS")); tr.Commit(); }
         }
