@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Xml.Serialization;
@@ -111,8 +110,6 @@ namespace JieHu
             }
         }
 
-        static string Num(double v) => v.ToString("0.##", CultureInfo.InvariantCulture);
-
         public string ValueText(string name)
         {
             string J<T>(List<T> l) => l.Count == 0 ? "（不限）" : string.Join("、", l);
@@ -123,8 +120,8 @@ namespace JieHu
                 case "颜色": return J(Colors.Select(c => c >= 1000000 ? $"RGB({(c - 1000000) >> 16},{((c - 1000000) >> 8) & 255},{(c - 1000000) & 255})" : "色" + c).ToList());
                 case "文字格式": return TextPattern;
                 case "排除文字": return Exclude;
-                case "面积": return Num(AreaMin) + "～" + (AreaMax > 0 ? Num(AreaMax) : "不限") + " ㎡";
-                case "字高": return Num(HeightMin) + "～" + (HeightMax > 0 ? Num(HeightMax) : "不限");
+                case "面积": return World.Fmt(AreaMin) + "～" + (AreaMax > 0 ? World.Fmt(AreaMax) : "不限") + " ㎡";
+                case "字高": return World.Fmt(HeightMin) + "～" + (HeightMax > 0 ? World.Fmt(HeightMax) : "不限");
                 default: return "";
             }
         }
@@ -146,7 +143,7 @@ namespace JieHu
         /// </summary>
         public void AddSample(Feat f, List<Feat> feats)
         {
-            Samples.Add($"{f.Type}｜{f.Layer}｜色{f.Color}" + (f.Text != null ? "｜" + f.Text : "") + (f.P != null && f.Area > 0 ? "｜" + Num(f.Area) + "㎡" : ""));
+            Samples.Add($"{f.Type}｜{f.Layer}｜色{f.Color}" + (f.Text != null ? "｜" + f.Text : "") + (f.P != null && f.Area > 0 ? "｜" + World.Fmt(f.Area) + "㎡" : ""));
             if (!Types.Contains(f.Type)) Types.Add(f.Type);
             if (!Layers.Contains(f.Layer, StringComparer.OrdinalIgnoreCase)) Layers.Add(f.Layer);
             if (!Colors.Contains(f.Color)) Colors.Add(f.Color);

@@ -219,7 +219,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public TransactionManager TransactionManager { get; }
         public double Ltscale { get; set; } = 1;
         public AnnotationScale Cannoscale { get; set; } = new AnnotationScale();
-        public event EventHandler BeginSave;
+        /// <summary>The stand-in never saves a drawing, so this is never raised.</summary>
+        public event EventHandler BeginSave { add { } remove { } }
 
         public Database(bool buildDefaultDrawing, bool noDocument)
         {
