@@ -10,7 +10,7 @@ namespace JieHu
 
         /// <summary>默认的签证单模板：本 dll 所在文件夹下 Templates 子目录里的 .docx 文件。</summary>
         public static string DefaultTemplate => Path.Combine(Path.GetDirectoryName(typeof(WordGen).Assembly.Location) ?? "", "Templates", "签证单模板.docx");
-        static string Esc(string s) => (s ?? "").Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;");
+        internal static string Esc(string s) => (s ?? "").Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;");
         public static List<string> Placeholders(string template)
         {
             using (var z = ZipFile.OpenRead(template))
