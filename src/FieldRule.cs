@@ -55,11 +55,18 @@ namespace JieHu
 
         string[] Excluded => Exclude.Split(new[] { ';', '；' }, StringSplitOptions.RemoveEmptyEntries).Select(x => x.Trim()).ToArray();
 
+        /// <summary>文字合不合格式；格式解析不了（如括号没写完）就不合任何文字。</summary>
+        static bool Fits(string t, string pattern)
+        {
+            try { return Regex.IsMatch(t, pattern, RegexOptions.IgnoreCase); }
+            catch (ArgumentException) { return false; }
+        }
+
         /// <summary>文字格式、排除文字，再看面积、字高。</summary>
         public bool MatchText(Feat f)
         {
             var t = f.Text;
-            if (UseText && TextPattern != "" && (t == null || !Regex.IsMatch(t, TextPattern, RegexOptions.IgnoreCase))) return false;
+            if (UseText && TextPattern != "" && (t == null || !Fits(t, TextPattern))) return false;
             if (UseExclude && t != null && Excluded.Contains(t.Trim())) return false;
             if (UseArea && (f.Area < AreaMin || (AreaMax > 0 && f.Area > AreaMax))) return false;
             if (UseHeight && (f.Height < HeightMin || (HeightMax > 0 && f.Height > HeightMax))) return false;
@@ -159,7 +166,7 @@ namespace JieHu
                 var pat = "^" + string.Concat(Regex.Split(f.Text.Trim(), @"(\d+(?:\.\d+)?|\s+)")
                     .Select(x => x == "" ? "" : char.IsDigit(x[0]) ? @"\d+(?:\.\d+)?" : char.IsWhiteSpace(x[0]) ? @"\s*" : Regex.Escape(x))) + "$";
                 if (TextPattern == "") TextPattern = pat;
-                else if (!Regex.IsMatch(f.Text, TextPattern, RegexOptions.IgnoreCase)) TextPattern = "(?:" + TextPattern + ")|(?:" + pat + ")";
+                else if (!Fits(f.Text, TextPattern)) TextPattern = "(?:" + TextPattern + ")|(?:" + pat + ")";
                 UseText = true;
                 if (Prefix == "") Prefix = Regex.Match(f.Text.Trim(), @"^[^\d\s\-－—]*").Value;
             }

@@ -90,6 +90,13 @@ namespace JieHu.Tests
                 f.Rules[FieldKind.Label].Layers.Add(d.PipeL);
                 f.RefreshCounts();
                 Assert.Equal("6", f.FieldCountText(FieldKind.Label));
+                var tb = Walk(f).OfType<TextBox>().Single(x => x.Text == f.Rules[FieldKind.Label].TextPattern);
+                var pat = tb.Text;
+                tb.Text = @"^DN(";                                             // a group half typed matches nothing
+                Assert.Equal("0 ⚠", f.FieldCountText(FieldKind.Label));
+                tb.Text = @"^DN(\d+)-";
+                Assert.Equal("6", f.FieldCountText(FieldKind.Label));
+                tb.Text = pat;
                 f.Finish(RulesForm.Next.None);
                 s.SaveSettings(f.Result);
             }
