@@ -95,7 +95,16 @@ namespace JieHu
             // Also measures polygon corners against the line, catching a corner that comes closer
             // to a segment's middle than any line vertex does.
             foreach (var v in poly) best = Math.Min(best, DistPtLine(v, line));
+            // A segment that passes through the polygon with both ends outside it also gives 0.
+            for (int i = 0; i + 1 < line.Count; i++)
+                for (int j = 0; j + 1 < closed.Count; j++)
+                    if (Crosses(line[i], line[i + 1], closed[j], closed[j + 1])) return 0;
             return best;
+        }
+        static bool Crosses(Point2d a, Point2d b, Point2d c, Point2d d)
+        {
+            double Side(Point2d p, Point2d q, Point2d r) => (q.X - p.X) * (r.Y - p.Y) - (q.Y - p.Y) * (r.X - p.X);
+            return Side(a, b, c) * Side(a, b, d) < 0 && Side(c, d, a) * Side(c, d, b) < 0;
         }
         public static List<Point2d> Closed(IList<Point2d> poly)
         {

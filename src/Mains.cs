@@ -59,13 +59,15 @@ namespace JieHu
         private static IEnumerable<Entity> Flatten(Entity e, int depth)
         {
             // Blocks and proxies are exploded at depths 0 to 2. Deeper ones are passed on whole.
-            // An explode that throws yields nothing.
+            // An explode that throws yields nothing. Exploded objects are not in the database and
+            // are disposed once taken.
             if ((e is ProxyEntity || e is BlockReference) && depth <= 2)
             {
                 var c = new DBObjectCollection();
                 try { e.Explode(c); } catch { }
                 foreach (DBObject o in c)
-                    if (o is Entity ex) foreach (var z in Flatten(ex, depth + 1)) yield return z;
+                    using (o)
+                        if (o is Entity ex) foreach (var z in Flatten(ex, depth + 1)) yield return z;
             }
             else yield return e;
         }

@@ -661,14 +661,14 @@ HG 面板　HGN 下一问题　HGK 确认　HGB 关联刷　HGD 打断　HGHELP 
                 if (_done)
                 {
                     using (var b = new SolidBrush(PanelControl.Done)) g.FillEllipse(b, r);
-                    TextRenderer.DrawText(g, "✓", new Font("Segoe UI", 8.5f, FontStyle.Bold), r,
-                        Color.White, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
+                    using (var f = new Font("Segoe UI", 8.5f, FontStyle.Bold))
+                        TextRenderer.DrawText(g, "✓", f, r, Color.White, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
                 }
                 else
                 {
                     using (var p = new Pen(Accent, 1.6f)) g.DrawEllipse(p, r);
-                    TextRenderer.DrawText(g, N.ToString(), new Font("Segoe UI", 8f, FontStyle.Bold), r,
-                        Accent, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
+                    using (var f = new Font("Segoe UI", 8f, FontStyle.Bold))
+                        TextRenderer.DrawText(g, N.ToString(), f, r, Accent, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
                 }
             }
         }

@@ -210,6 +210,7 @@ namespace JieHu
         {
             var r = _rs[_cur];
             _feat.SuspendLayout();
+            foreach (var c in _feat.Controls.Cast<Control>().ToList()) { _tip.SetToolTip(c, null); c.Dispose(); }
             // Rows and _hitLabels are cleared together, so RefreshCounts only updates labels for
             // the current kind's rows.
             _feat.Controls.Clear(); _feat.RowStyles.Clear();
@@ -304,15 +305,15 @@ namespace JieHu
             var ids = _pick?.Invoke(this, _cur);
             if (ids == null || ids.Count == 0) return;
             var r = _rs[_cur];
-            // The first real sample clears features that came from layers or a guess. Later picks
-            // add to the existing samples.
-            if (r.Samples.Count == 0) r.Clear();
             int used = 0;
             foreach (var id in ids)
             {
                 Feat f;
                 // Ids with no extracted Feat are skipped.
                 if (!_byId.TryGetValue(id, out f)) continue;
+                // The first real sample clears features that came from layers or a guess. Later
+                // picks add to the existing samples.
+                if (r.Samples.Count == 0) r.Clear();
                 r.AddSample(f, _feats); used++;
             }
             // A message appears only when no id was usable; a partly usable pick stays silent.
@@ -323,13 +324,14 @@ namespace JieHu
         public void AddSamples(FieldKind k, IEnumerable<ObjectId> ids)
         {
             var r = _rs[k];
-            // Same first-sample reset as PickSamples, but unknown ids are dropped without a
-            // message.
-            if (r.Samples.Count == 0) r.Clear();
             foreach (var id in ids)
             {
                 Feat f;
-                if (_byId.TryGetValue(id, out f)) r.AddSample(f, _feats);
+                // Same first-sample reset as PickSamples, but unknown ids are dropped without a
+                // message.
+                if (!_byId.TryGetValue(id, out f)) continue;
+                if (r.Samples.Count == 0) r.Clear();
+                r.AddSample(f, _feats);
             }
             Select(k);
         }

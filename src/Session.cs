@@ -214,12 +214,13 @@ namespace JieHu
         public int Assign(IEnumerable<ObjectId> ids, string hh, bool toggle, bool removeOnly = false)
         {
             if (W == null) Refresh(false);
-            int n = 0;
+            int n = 0; var changed = new HashSet<string> { hh };
             using (var tr = Db.TransactionManager.StartTransaction())
             {
                 void SetTag(ObjectId id, Role role, int dn, string to)
                 {
                     var ent = (Entity)XD.OpenW(tr, id);
+                    var was = XD.Get(ent)?.Hh; if (!string.IsNullOrEmpty(was)) changed.Add(was);
                     if (to == null) XD.Clear(ent);
                     else XD.Set(ent, new JieHu.Tag { Hh = to, Role = role, Locked = true, Dn = dn });
                     n++;
@@ -271,9 +272,10 @@ namespace JieHu
                         case PolyG s: SetTag(s.Id, W.Septics.Contains(s) ? Role.Septic : Role.House, 0, to); break;
                     }
                 }
-                // 改动一户的构件 → 该户回到“推断”（状态冲掉，已确认不算数）
-                if (Meta.TryGetValue(hh, out var hm) && hm.Status == HhStatus.Confirmed)
-                { hm.Status = HhStatus.Suggested; Nod.SaveMeta(tr, Db, hm); }
+                // 改动一户的构件 → 该户及失去构件的户回到“推断”（状态冲掉，已确认不算数）
+                foreach (var c in changed)
+                    if (Meta.TryGetValue(c, out var hm) && hm.Status == HhStatus.Confirmed)
+                    { hm.Status = HhStatus.Suggested; Nod.SaveMeta(tr, Db, hm); }
                 tr.Commit();
             }
             Refresh(true);

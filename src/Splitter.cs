@@ -234,7 +234,9 @@ namespace JieHu
                     int k = Math.Min(idx, plan.PieceHh.Count - 1);
                     string hh = plan.PieceHh[k];
                     // The lock state is inherited from the original. A null number strips the tag.
-                    if (hh != null) XD.Set(e, new Tag { Hh = hh, Role = Role.Pipe, Locked = old != null && old.Locked, Dn = plan.PieceDn[k] });
+                    // A piece without a planned diameter keeps the pipe's colour diameter, as the
+                    // preview does.
+                    if (hh != null) XD.Set(e, new Tag { Hh = hh, Role = Role.Pipe, Locked = old != null && old.Locked, Dn = plan.PieceDn[k] > 0 ? plan.PieceDn[k] : plan.Pipe.ColorDn });
                     else XD.Clear(e);
                     idx++; made++;
                 }

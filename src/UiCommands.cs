@@ -41,6 +41,8 @@ namespace JieHu
             {
                 if (e.Document == null) return;
                 var s = Session.Of(e.Document);
+                // An open panel shows the drawing's own tags even before its first scan.
+                if (s.M == null && _panel != null) s.Refresh(false);
                 if (s.M == null) { Display.Clear(); return; }
                 _panel?.UpdateFrom(s); Display.Update(s);
             };

@@ -10,7 +10,7 @@ namespace JieHu
 
         /// <summary>默认的签证单模板：本 dll 所在文件夹下 Templates 子目录里的 .docx 文件。</summary>
         public static string DefaultTemplate => Path.Combine(Path.GetDirectoryName(typeof(WordGen).Assembly.Location) ?? "", "Templates", "签证单模板.docx");
-        internal static string Esc(string s) => (s ?? "").Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;");
+        internal static string Esc(string s) => (s ?? "").Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;");
         public static List<string> Placeholders(string template)
         {
             using (var z = ZipFile.OpenRead(template))
@@ -75,9 +75,9 @@ namespace JieHu
                 if (xml.Contains("{{附件图}}") && svg != null)
                 {
                     var rels = Read(z.GetEntry("word/_rels/document.xml.rels"));
-                    // Pick the first unused rId from 900 upward for the PNG; the SVG takes the
-                    // next number.
-                    int n = 900; while (rels.Contains($"Id=\"rId{n}\"")) n++;
+                    // Pick the first pair of unused rIds from 900 upward: the PNG takes the first,
+                    // the SVG the next number.
+                    int n = 900; while (rels.Contains($"Id=\"rId{n}\"") || rels.Contains($"Id=\"rId{n + 1}\"")) n++;
                     var rPng = "rId" + n; var rSvg = "rId" + (n + 1);
                     rels = rels.Replace("</Relationships>",
                         $"<Relationship Id=\"{rPng}\" Type=\"http://schemas.openxmlformats.org/officeDocument/2006/relationships/image\" Target=\"media/hg_sketch.png\"/>" +

@@ -72,7 +72,7 @@ namespace JieHu
         /// </summary>
         public static void Clear(Entity e)
         {
-            if (e.GetXDataForApplication(App) == null) return;
+            using (var rb = e.GetXDataForApplication(App)) if (rb == null) return;
             e.XData = new ResultBuffer(new TypedValue(1001, App));
         }
 

@@ -42,6 +42,9 @@ namespace JieHu.Tests
             s.Assign(new[] { a.Pipe160 }, A, false);
             Assert.Equal(HhStatus.Suggested, s.M.Of(A).M.Status);
             Assert.Equal(B, d.TagOf(link).Hh);
+            s.Confirm(B);                                                // b loses its DN160 pipe to a
+            s.Assign(new[] { b.Pipe160 }, A, false);
+            Assert.Equal(HhStatus.Suggested, s.M.Of(B).M.Status);
         }
 
         [Fact]
@@ -86,6 +89,7 @@ namespace JieHu.Tests
             shared.Add(d.Pline(d.PipeL, false, 4, 0, -60, 40, -60));     // neither
             Lab("DN110-9", 5, -59, A); Lab("DN110-4", 35, -59, B);
             s.Refresh(false);
+            s.W.Labels.Single(l => l.Text == "DN110-9").Dn = 0;             // a run whose first label has no diameter
             var plans = s.PlanSplits().OrderBy(p => p.Pipe.P[0].Y).Reverse().ToList();
             Assert.Equal(new[] { "接入点", "拐点", "两标注中点" }, plans.Select(p => p.Why.Single()));
             Assert.Equal(new[] { (20.0, -10.0), (20.0, -30.0), (20.0, -60.0) }, plans.Select(p => (p.Points[0].X, p.Points[0].Y)));
@@ -93,6 +97,7 @@ namespace JieHu.Tests
             foreach (var id in shared) Assert.True(id.IsErased);
             var pieces = s.W.Pipes.Where(p => p.P[0].Y <= -10 && p.P[0].Y >= -60 && p.P.Count >= 2 && p.Len < 30).ToList();
             Assert.Equal(6, pieces.Count(p => p.Tag != null));
+            Assert.All(pieces.Where(p => p.Tag != null), p => Assert.Equal(110, p.Tag.Dn));
             Assert.Equal(3, s.M.Of(A).Pipes.Count(p => p.P[0].Y < 0));
             Assert.Equal(3, s.M.Of(B).Pipes.Count(p => p.P[0].Y < 0));
         }

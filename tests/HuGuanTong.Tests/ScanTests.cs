@@ -13,10 +13,11 @@ namespace JieHu.Tests
         {
             var d = new Drawing();
             var a = d.House("1号", 0); var b = d.House("2号", 20, 10.5, 20);
+            var through = d.Rect(d.SepticL, 24, 2.5, 27, 5.5);          // a's DN160 pipe runs through it, no vertex inside
             var s = d.Session;
             var r = s.Scan(null);
-            Assert.Equal((2, 4, 4, 4, 4, 2, 2, 0), (r.Households, r.Labels, r.LabelsAssigned, r.Pipes, r.PipesAssigned, r.Septics, r.Wells, r.ByExcel));
-            foreach (var (h, id) in new[] { (a, a.Label110), (a, a.Pipe110), (a, a.Pipe160), (a, a.Septic), (a, a.Well), (a, a.House), (b, b.Label160), (b, b.Septic) })
+            Assert.Equal((2, 4, 4, 4, 4, 3, 2, 0), (r.Households, r.Labels, r.LabelsAssigned, r.Pipes, r.PipesAssigned, r.Septics, r.Wells, r.ByExcel));
+            foreach (var (h, id) in new[] { (a, a.Label110), (a, a.Pipe110), (a, a.Pipe160), (a, a.Septic), (a, through), (a, a.Well), (a, a.House), (b, b.Label160), (b, b.Septic) })
                 Assert.Equal(Drawing.Hid(h.Name), d.TagOf(id).Hh);
             var hb = s.M.Of(Drawing.Hid(b.Name));
             Assert.Equal((10.5, 20.0, "10.5=10.5", "20=20"), (hb.S110, hb.S160, hb.F110, hb.F160));
