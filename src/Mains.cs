@@ -131,7 +131,7 @@ namespace JieHu
             var holeIdx = new Grid<object>(10);
             var holeOf = new Dictionary<object, Point2d>();
             foreach (var p in holes) { var o = new object(); holeOf[o] = p; holeIdx.Add(o, p); }
-            Point2d? lp(PipeG p)
+            Point2d? HoleOn(PipeG p)
             {
                 // The query box is padded by 2 to match the 2-unit distance test.
                 foreach (var o in holeIdx.Query(p.Min - new Vector2d(2, 2), p.Max + new Vector2d(2, 2)))
@@ -160,7 +160,7 @@ namespace JieHu
                     pq.Remove(pq.Min);
                     // Stale queue entries are skipped, since a shorter distance was queued later.
                     if (d > dist[p]) continue;
-                    var pp = lp(p);
+                    var pp = HoleOn(p);
                     if (pp != null) { f = pp; at = pp.Value; break; }
                     // The search stops once the cumulative pipe length passes 150 units.
                     if (d > 150) break;

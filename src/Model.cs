@@ -75,7 +75,7 @@ namespace JieHu {
                 if (h != null) h.Pipes.Add(p); else md.UnassignedPipes.Add(p);
             }
             foreach (var q in w.Septics) OwnerOf(md, q.Tag)?.Septics.Add(q);
-            foreach (var hsj in w.Houses) OwnerOf(md, hsj.Tag)?.Houses.Add(hsj);
+            foreach (var house in w.Houses) OwnerOf(md, house.Tag)?.Houses.Add(house);
             foreach (var wl in w.Wells) OwnerOf(md, wl.Tag)?.Wells.Add(wl);
             md.BadLabels = w.BadLabels;
             md.Gaps = w.Gaps;

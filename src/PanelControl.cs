@@ -428,9 +428,9 @@ namespace JieHu
             // With no session every count is 0, which yields the start-up texts.
             var m = s?.M; bool tuned = s?.S.HasCustomRules ?? false;
             int hh = m?.H.Values.Count(h => h.M.HasXl) ?? 0;
-            int sable = m?.H.Values.Sum(h => h.Labels.Count) ?? 0;   // 已归户的标注
+            int assigned = m?.H.Values.Sum(h => h.Labels.Count) ?? 0;   // 已归户的标注
             // Example: 40 labels assigned plus 5 unassigned shows "标注 40/45".
-            int labels = sable + (m?.Unassigned.Count ?? 0);         // 含未归户的
+            int labels = assigned + (m?.Unassigned.Count ?? 0);         // 含未归户的
             int done = m?.H.Values.Count(h => h.M.Status == HhStatus.Confirmed) ?? 0;
             int all = m?.H.Count ?? 0;
             int bads = m?.H.Values.Count(h => h.Bad && h.M.Status != HhStatus.Confirmed) ?? 0;
@@ -438,9 +438,9 @@ namespace JieHu
             // only when households exist and none is bad and unconfirmed.
             var st = new[]
             {
-                (tuned ? "已按样例定义" : "按图层设置", tuned || sable > 0),
+                (tuned ? "已按样例定义" : "按图层设置", tuned || assigned > 0),
                 (hh > 0 ? $"已匹配 {hh} 户" : "可跳过", hh > 0),
-                (sable > 0 ? $"{all} 户 · 标注 {sable}/{labels}" : "未提取", sable > 0),
+                (assigned > 0 ? $"{all} 户 · 标注 {assigned}/{labels}" : "未提取", assigned > 0),
                 (all > 0 ? $"确认 {done}/{all} · 问题 {bads}" : "", all > 0 && bads == 0),
                 (done > 0 ? "可以导出" : "先确认各户", false),
             };

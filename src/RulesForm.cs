@@ -164,15 +164,15 @@ namespace JieHu
             fin("保存并全图提取 ▶", "保存规则，然后全图提取并自动归户。", () => Finish(Next.ExtractAll)).Font = new Font(Font, FontStyle.Bold);
             fin("仅保存", "保存规则，暂不提取。", () => Finish(Next.None));
             var left = new FlowLayoutPanel { AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, Padding = new Padding(4, 0, 40, 0), WrapContents = false, Margin = new Padding(0) };
-            Func<string, string, Action, Button> l2 = (t, tip, a) =>
+            Func<string, string, Action, Button> leftButton = (t, tip, a) =>
             {
                 var b = new Button { Text = t, AutoSize = true, Height = 30 };
                 b.Click += (o, e) => a(); _tip.SetToolTip(b, tip);
                 left.Controls.Add(b); return b;
             };
-            l2("载入方案…", "载入以前保存的规则方案（同一设计院的图纸可以直接套用）。", LoadScheme);
-            l2("保存方案…", "把当前六类规则存成方案文件，下次换同类图纸时载入。", SaveScheme);
-            l2("全部自动", "六类都按图纸内容自动判断（不用拾取）。", AutoAll);
+            leftButton("载入方案…", "载入以前保存的规则方案（同一设计院的图纸可以直接套用）。", LoadScheme);
+            leftButton("保存方案…", "把当前六类规则存成方案文件，下次换同类图纸时载入。", SaveScheme);
+            leftButton("全部自动", "六类都按图纸内容自动判断（不用拾取）。", AutoAll);
             // Added last, so the scheme buttons group sits at the far left of the bar.
             bottom.Controls.Add(left);
 

@@ -41,7 +41,7 @@ public static class Scanner {
         double scoreOf(NameG n, List<LabelG> c) => c.Count == 0 ? 0 : c.Average(l => score(n, l));
 
         //! 已 Confirmed 的户不参与匹配
-        var Names = w.Names.Where(n => !hhConfirmed(n.Hid)).ToList();
+        var names = w.Names.Where(n => !hhConfirmed(n.Hid)).ToList();
 
         //! ===== 0. 门牌标签结果初始化 =====
         foreach (var l in w.Labels)
@@ -56,8 +56,8 @@ public static class Scanner {
         // only drops under AssignRadius through the bonus are still found.
         double R = s.AssignRadius + s.TopoBonus + 3;
 
-        var free_names_set = new HashSet<NameG>(Names);
-        var locked_names_set = new HashSet<(string hh, int dn)>();
+        var freeNames = new HashSet<NameG>(names);
+        var lockedPairs = new HashSet<(string hh, int dn)>();
         var used = new HashSet<LabelG>();   //! 已用于表格匹配的标签(不再参与一般匹配)
 
         //! ===== 1. 表格户号：每户按管径分组精确子集匹配 =====
@@ -66,7 +66,7 @@ public static class Scanner {
 
         //! ===== 1a. 预计算每户每个管径的所有恰好凑齐的子集 =====
         var parsedCombos = new Dictionary<(string hh, int dn), List<List<LabelG>>>();
-        foreach (var n in Names) {
+        foreach (var n in names) {
             if (!meta[n.Hid].HasXl || meta[n.Hid].XlDup) continue;
             foreach (int dn in new[] { 110, 160 }) {
                 // The remaining length subtracts labels already kept for this household. For
@@ -98,26 +98,26 @@ public static class Scanner {
         //! 重复到没有任何户能锁定为止
         bool progress = true;
         // This always terminates, because each round that makes progress adds a key to
-        // locked_names_set, and the keys are finite.
+        // lockedPairs, and the keys are finite.
         while (progress) {
             progress = false;
-            foreach (var n in Names) {
+            foreach (var n in names) {
                 foreach (int dn in new[] { 110, 160 }) {
-                    if (locked_names_set.Contains((n.Hid, dn))) continue;
+                    if (lockedPairs.Contains((n.Hid, dn))) continue;
                     if (!parsedCombos.ContainsKey((n.Hid, dn))) continue;
                     var valid = parsedCombos[(n.Hid, dn)].Where(c => !c.Any(used.Contains)).ToList();
                     List<LabelG>? chosen = null;
                     if (valid.Count == 1) chosen = valid[0]; //! 1个 → 唯一确定
                     else if (valid.Count > 1 && scoreOf(n, valid[1]) - scoreOf(n, valid[0]) > 8) chosen = valid[0];
                     //! 2+ 个但 score 差不大 → 歧义，留 free 等更强约束，避免错绑
-                    if (chosen != null) { locked_names_set.Add((n.Hid, dn)); progress = true; foreach (var l in chosen) { used.Add(l); l.NewHh = n.Hid; r.ByExcel++; } }
+                    if (chosen != null) { lockedPairs.Add((n.Hid, dn)); progress = true; foreach (var l in chosen) { used.Add(l); l.NewHh = n.Hid; r.ByExcel++; } }
                 }
             }
         }
 
         //! 表格有约束但多轮没解出来的 → 找不到解 / 遇到歧义
         foreach (var kv in parsedCombos)
-            if (locked_names_set.Contains(kv.Key)) r.XlSolved++;
+            if (lockedPairs.Contains(kv.Key)) r.XlSolved++;
             else if (kv.Value.Count == 0) r.XlUnreachable++;
             else r.XlAmbiguous++;
 
@@ -125,7 +125,7 @@ public static class Scanner {
         foreach (var lt in free.Where(l => !used.Contains(l))) {
             NameG? best = null; double bd = double.MaxValue;
             foreach (var n in w.NamesNear(lt.C, R))
-                if (free_names_set.Contains(n) && !locked_names_set.Contains((n.Hid, lt.Dn))) {
+                if (freeNames.Contains(n) && !lockedPairs.Contains((n.Hid, lt.Dn))) {
                     double d = score(n, lt);
                     if (d < bd) { bd = d; best = n; }
                 }
@@ -154,8 +154,8 @@ public static class Scanner {
         var extendOf = new Dictionary<PipeG, HashSet<(string h, int d)>>();
         // Seeds are segments with one household that have labels or are locked, so propagated
         // guesses never seed further propagation.
-        var pipes4 = w.Pipes.Where(p => p.NewHh != null && !p.MultiHh(l => l.NewHh) && (p.Labs.Count > 0 || isLocked(p.Tag, p.Id)));
-        foreach (var seed in pipes4) {
+        var seeds = w.Pipes.Where(p => p.NewHh != null && !p.MultiHh(l => l.NewHh) && (p.Labs.Count > 0 || isLocked(p.Tag, p.Id)));
+        foreach (var seed in seeds) {
             var q = new Queue<PipeG>(); var vis = new HashSet<PipeG> { seed }; q.Enqueue(seed);
             while (q.Count > 0)
                 foreach (var a in q.Dequeue().Adj)
@@ -190,7 +190,7 @@ public static class Scanner {
                 //! 最近户
                 NameG? bn = null; double bd = double.MaxValue;
                 // Only households that are not confirmed are considered.
-                foreach (var n in w.NamesNear(sp.C, s.SepticDist)) if (free_names_set.Contains(n)) {
+                foreach (var n in w.NamesNear(sp.C, s.SepticDist)) if (freeNames.Contains(n)) {
                     double d2 = World.HouseDist(n, sp.C); if (d2 < bd) { bd = d2; bn = n; }
                 }
                 sp.NewHh = bn != null && bd <= s.SepticDist ? bn.Hid : null;

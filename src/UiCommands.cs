@@ -151,13 +151,13 @@ namespace JieHu
                 {
                     // The DXF type filter limits picks to entity types that make sense for the
                     // field.
-                    string f0, w; switch (k) { case FieldKind.Pipe: f0 = "LINE,LWPOLYLINE,POLYLINE,ARC"; w = "线/多段线"; break; case FieldKind.Label: case FieldKind.Name: f0 = "TEXT,MTEXT"; w = "文字"; break; case FieldKind.House: f0 = "LWPOLYLINE,POLYLINE"; w= "多段线"; break; default: f0 = "LWPOLYLINE,POLYLINE,CIRCLE,INSERT"; w = "多段线/圆/块"; break; }
+                    string types, what; switch (k) { case FieldKind.Pipe: types = "LINE,LWPOLYLINE,POLYLINE,ARC"; what = "线/多段线"; break; case FieldKind.Label: case FieldKind.Name: types = "TEXT,MTEXT"; what = "文字"; break; case FieldKind.House: types = "LWPOLYLINE,POLYLINE"; what = "多段线"; break; default: types = "LWPOLYLINE,POLYLINE,CIRCLE,INSERT"; what = "多段线/圆/块"; break; }
                     // Hides the rules dialog while the user picks in the drawing, then brings it
                     // back.
                     using (EditorExtension.StartUserInteraction(ed, f))
                     {
-                        var pso = new PromptSelectionOptions { MessageForAdding = "\n点选" + FieldRule.Title(k) + "样例（只会选中" + w + "，可以点多个），回车结束：" };
-                        var pr = ed.GetSelection(pso, new SelectionFilter(new[] { new TypedValue((int)DxfCode.Start, f0) }));
+                        var pso = new PromptSelectionOptions { MessageForAdding = "\n点选" + FieldRule.Title(k) + "样例（只会选中" + what + "，可以点多个），回车结束：" };
+                        var pr = ed.GetSelection(pso, new SelectionFilter(new[] { new TypedValue((int)DxfCode.Start, types) }));
                         return pr.Status == PromptStatus.OK ? pr.Value.GetObjectIds().ToList() : null;
                     }
                 }, (f, ids, what) =>

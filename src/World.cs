@@ -133,8 +133,8 @@ namespace JieHu
                     case FieldKind.Name:
                         // Hid is the entity handle, so it is unique within the drawing and safe as
                         // the NameByHid key.
-                        var hosp = new NameG { Id = id, Hid = id.Handle.ToString(), Text = f.Text, P = f.C, Tag = x };
-                        w.Names.Add(hosp); w.ById[id] = hosp; w.NameByHid[hosp.Hid] = hosp;
+                        var nm = new NameG { Id = id, Hid = id.Handle.ToString(), Text = f.Text, P = f.C, Tag = x };
+                        w.Names.Add(nm); w.ById[id] = nm; w.NameByHid[nm.Hid] = nm;
                         break;
                     case FieldKind.Well:
                         var wl = new WellG { Id = id, P = f.C, Tag = x };
@@ -205,8 +205,8 @@ namespace JieHu
             // A DN from the settings colour map always wins; learned values only fill pipes still
             // at 0.
             foreach (var p in Pipes)
-                if (p.ColorDn == 0 && p.Ci > 0 && LearnedColorDn.TryGetValue(p.Ci, out int team))
-                    p.ColorDn = team;
+                if (p.ColorDn == 0 && p.Ci > 0 && LearnedColorDn.TryGetValue(p.Ci, out int dn))
+                    p.ColorDn = dn;
         }
 
         static bool Near(PipeG p, Point2d c, double d)
