@@ -84,8 +84,8 @@ namespace JieHu
             // the 1 set below, or RestoreLw would put back 1 instead of the original value.
             if (_lwSaved == null)   // 显示线宽，便于区分管(粗)/墙(细)
             {
-                _lwSaved = Autodesk.AutoCAD.ApplicationServices.Core.Application.GetSystemVariable("LWDISPLAY");
-                Autodesk.AutoCAD.ApplicationServices.Core.Application.SetSystemVariable("LWDISPLAY", 1);
+                _lwSaved = AcApp.GetSystemVariable("LWDISPLAY");
+                AcApp.SetSystemVariable("LWDISPLAY", 1);
             }
 
             var map = new Dictionary<ObjectId, (EntityColor, LineWeight)>();
@@ -257,8 +257,8 @@ namespace JieHu
             EnsureOverrule();
             if (_lwSaved == null)
             {
-                _lwSaved = Autodesk.AutoCAD.ApplicationServices.Core.Application.GetSystemVariable("LWDISPLAY");
-                Autodesk.AutoCAD.ApplicationServices.Core.Application.SetSystemVariable("LWDISPLAY", 1);
+                _lwSaved = AcApp.GetSystemVariable("LWDISPLAY");
+                AcApp.SetSystemVariable("LWDISPLAY", 1);
             }
             var ec = EC(Color.FromArgb(255, 0, 255));   // 亮洋红
             // ToDictionary throws on duplicate ids, so callers must pass each id once.
@@ -281,7 +281,7 @@ namespace JieHu
         static void RestoreLw()
         {
             if (_lwSaved == null) return;
-            try { Autodesk.AutoCAD.ApplicationServices.Core.Application.SetSystemVariable("LWDISPLAY", _lwSaved); }
+            try { AcApp.SetSystemVariable("LWDISPLAY", _lwSaved); }
             catch { }
             // Cleared so that the next Update or Highlight saves the user's value again.
             _lwSaved = null;

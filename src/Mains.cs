@@ -117,8 +117,8 @@ namespace JieHu
             Nodes.Add((txt, p));
         }
 
-        private Grid<System.Collections.Generic.List<Point2d>> _idx = new Grid<System.Collections.Generic.List<Point2d>>(20);
-        public List<System.Collections.Generic.List<Point2d>> LinesIn(Point2d min, Point2d max) => _idx.Query(min, max);
+        private Grid<List<Point2d>> _idx = new Grid<List<Point2d>>(20);
+        public List<List<Point2d>> LinesIn(Point2d min, Point2d max) => _idx.Query(min, max);
 
         public string NodeFor(Hh h, out Point2d at)
         {

@@ -268,7 +268,7 @@ namespace JieHu
             // 以汇总表里用户改过的数为准
             Dictionary<string, Qty> edited = File.Exists(res.Summary) ? ReadSummary(res.Summary) : new();
             // Only seq-and-name keys are counted, because each row also adds a name-only key.
-            if (summary == false && edited.Count > 0) log?.Invoke($"按 {SummaryName} 中的数值生成（表中 {edited.Keys.Count(k => k.Contains("|"))} 户）。");
+            if (!summary && edited.Count > 0) log?.Invoke($"按 {SummaryName} 中的数值生成（表中 {edited.Keys.Count(k => k.Contains("|"))} 户）。");
 
             var dirD = Path.Combine(dir, "签证单");
             var dirP = Path.Combine(dir, "附件简图");

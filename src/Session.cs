@@ -219,10 +219,10 @@ namespace JieHu
             {
                 void SetTag(ObjectId id, Role role, int dn, string to)
                 {
-                    var ent = (Entity)XD.OpenW(tr, id);
+                    var ent = XD.OpenW(tr, id);
                     var was = XD.Get(ent)?.Hh; if (!string.IsNullOrEmpty(was)) changed.Add(was);
                     if (to == null) XD.Clear(ent);
-                    else XD.Set(ent, new JieHu.Tag { Hh = to, Role = role, Locked = true, Dn = dn });
+                    else XD.Set(ent, new Tag { Hh = to, Role = role, Locked = true, Dn = dn });
                     n++;
                 }
                 void AddPipe(PipeG p, string to)
@@ -288,7 +288,7 @@ namespace JieHu
             // untagged.
             foreach (var id in h.Labels.Select(x => x.Id).Concat(h.Pipes.Select(x => x.Id)).Concat(h.Septics.Select(x => x.Id)).Concat(h.Houses.Select(x => x.Id)).Concat(h.Wells.Select(x => x.Id)))
             {
-                var ent = (Entity)XD.OpenW(tr, id);
+                var ent = XD.OpenW(tr, id);
                 var t = XD.Get(ent);
                 if (t != null && !t.Locked) { t.Locked = true; XD.Set(ent, t); }
             }
@@ -360,7 +360,7 @@ namespace JieHu
                         var dt = new DBText { Position = new Point3d(h.N.P.X + 2, h.N.P.Y - (dn == 110 ? 2.5 : 5), 0), Height = ht, TextString = $"DN{dn}-{World.Fmt(xl)}" };
                         dt.Layer = RuleSet.Effective(S)[FieldKind.Label].Layers.FirstOrDefault() ?? "0";
                         ms.AppendEntity(dt); tr.AddNewlyCreatedDBObject(dt, true);
-                        XD.Set(dt, new JieHu.Tag { Hh = hh, Role = Role.Label, Locked = true, Dn = dn });
+                        XD.Set(dt, new Tag { Hh = hh, Role = Role.Label, Locked = true, Dn = dn });
                         msgs.Add($"新建标注 DN{dn}-{World.Fmt(xl)}（请移到对应管线旁）");
                         continue;
                     }
@@ -460,8 +460,7 @@ namespace JieHu
             foreach (var o in h.Houses) pts.AddRange(o.P);
             foreach (var o in h.Septics) pts.AddRange(o.P);
             foreach (var lb in h.Labels) pts.Add(lb.C);
-            Point2d min, max;
-            (min, max) = Geo.Bounds(pts);
+            var (min, max) = Geo.Bounds(pts);
             // Each side is at least 20 units and gets a 1.6 margin. A 50 x 10 household is fitted
             // as 80 x 32, then widened to the view's aspect ratio.
             double w = Math.Max(max.X - min.X, 20) * 1.6, ht = Math.Max(max.Y - min.Y, 20) * 1.6;

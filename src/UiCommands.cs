@@ -30,7 +30,7 @@ namespace JieHu
             Session.Changed += s => { try { if (s.Doc != Application.DocumentManager.MdiActiveDocument) return; _panel?.UpdateFrom(s); Display.Update(s); } catch (Exception ex) { Log.W("界面刷新出错：" + ex.Message); } };
             CoreCommands.FileDialog = (title, filter, save, def) =>
             {
-                System.Windows.Forms.FileDialog d = save ? (System.Windows.Forms.FileDialog)new System.Windows.Forms.SaveFileDialog() : new System.Windows.Forms.OpenFileDialog();
+                System.Windows.Forms.FileDialog d = save ? new System.Windows.Forms.SaveFileDialog() : new System.Windows.Forms.OpenFileDialog();
                 d.Title = title; d.Filter = filter;
                 if (!string.IsNullOrEmpty(def)) { try { d.FileName = Path.GetFileName(def); d.InitialDirectory = Path.GetDirectoryName(def); } catch { } }
                 return d.ShowDialog() == System.Windows.Forms.DialogResult.OK ? d.FileName : null;

@@ -1,22 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.IO;
 using System.Text.RegularExpressions;
 using System.Globalization;
-using System.Windows.Forms;
-using System.Drawing;
-using System.Drawing.Drawing2D;
-using System.Net;
-using System.Net.Sockets;
-using System.Web.Script.Serialization;
-using Acad = Autodesk.AutoCAD.ApplicationServices.Application;
-using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
-using Autodesk.AutoCAD.EditorInput;
-using Autodesk.AutoCAD.Runtime;
 using Autodesk.AutoCAD.Geometry;
-using Autodesk.AutoCAD.Colors;
 
 namespace JieHu
 {
@@ -76,7 +64,7 @@ namespace JieHu
                 return true;
             // The fallback takes the first number as DN and the last as length, e.g. "DN110
             // L=23.5" gives 110 and 23.5. Only here must DN lie in 20..1000.
-            var nums = System.Text.RegularExpressions.Regex.Matches(txt, @"\d+(?:\.\d+)?").Cast<System.Text.RegularExpressions.Match>().Select(x => x.Value).ToList();
+            var nums = Regex.Matches(txt, @"\d+(?:\.\d+)?").Cast<Match>().Select(x => x.Value).ToList();
             if (nums.Count < 2 || !int.TryParse(nums[0], out dn)) return false;
             return double.TryParse(nums[nums.Count - 1], NumberStyles.Float, CultureInfo.InvariantCulture, out L) && dn >= 20 && dn <= 1000;
         }
