@@ -289,9 +289,7 @@ namespace JieHu
             var cur = PickHousehold("\n点选目标户（户名/房屋/已归属的管线或标注）");
             if (cur == null) return;
             s.SetCurrent(cur, false);
-            Ed.WriteMessage("\n关联刷用法：单击 = 归入当前户（再点一次移出）\u3000Shift+单击 = 移出\n"
-                + "\u3000\u3000\u3000\u3000\u3000\u3000F = 划线批量归入\u3000E = 划线批量移出\u3000S = 换户（直接点别户户名也可）\u3000C = 确认本户\u3000回车/Esc = 结束\n"
-                + "\u3000\u3000\u3000\u3000\u3000\u3000点管线会连带它的标注和相连的无标注碎段；点标注会连带它所在的管线。");
+            Ed.WriteMessage("\n" + Hints.BrushGuide);
 
             while (true)
             {

@@ -272,7 +272,7 @@ namespace JieHu
             for (int i = 0; i < 5; i++) _colW[i] = lv.Columns[i].Width;
             lv.SelectedIndexChanged += OnSelect;
             lv.KeyDown += OnKey;
-            tip.SetToolTip(lv, "单击一户 = 定位到图上。\n列表中：N 下一问题　回车 确认　B 关联刷　P 点选打断　X 以表为准　F1 帮助");
+            tip.SetToolTip(lv, "单击一户 = 定位到图上。\n" + Hints.PanelKeys);
 
             var cardWrap = new Panel { Dock = DockStyle.Fill, Padding = new Padding(6, 0, 6, 0), BackColor = Bg };
             var listHost = new Panel { Dock = DockStyle.Fill, Padding = new Padding(1), BackColor = Line };
@@ -285,7 +285,7 @@ namespace JieHu
             sum.Padding = new Padding(8, 5, 6, 0);
             sum.ForeColor = Sub;
             sum.AutoEllipsis = true;
-            sum.Text = "列表中：N 下一问题　回车 确认　B 关联刷　P 点选打断　X 以表为准　F1 帮助";
+            sum.Text = Hints.PanelKeys;
 
             var spacer = new Panel { Dock = DockStyle.Top, Height = (int)(6 * k), BackColor = Bg };
 
@@ -492,51 +492,7 @@ namespace JieHu
             using (var t = new TextBox
             {
                 Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, Dock = DockStyle.Fill,
-                Text =
-@"户管通 使用说明
-
-【基本流程】面板按 ①→⑤ 排好，从上往下点即可
-① 定义识别规则：点「识别规则…」。左边是六类对象（接户管、管线标注、户名、房屋、化粪池、检查井）和命中数。
-   · 选一类 → 「拾取样例…」到图上点一两个 → 程序自动提取特征（类型、图层、颜色、文字格式、面积…）并默认勾选。
-   · 每个特征右边显示“勾/不勾”各命中多少，拿不准就看数字；「高亮命中」回图上用洋红色核对。
-   · DN110、DN160 颜色不同时，管线各点一根样例。
-   · 嫌麻烦可点「全部自动」。同类图纸可「保存方案」，下次「载入方案」直接用。
-   · 「识别参数」页可调距离、容差等，一般不用改。
-② 导入 Excel（可选）：读取接户资料，用于比对和约束推算。
-③ 提取识别：「全图提取」或「框选提取」，自动推算每户的管线、标注、化粪池、井。
-④ 检查编辑：按 N 跳到下一个问题户，看颜色和提示，用关联刷/打断/以表为准修正，按回车确认。
-⑤ 生成成果：「导出Excel」生成统计表；「生成签证单」先出「工程汇总.xlsx」，在 Excel 里核对弯头三通等并保存，
-   再点「生成签证单」选“保留表格，按表生成”，每户一份 Word（附件为矢量简图，放大不糊）。
-   模板在插件目录 Templates\签证单模板.docx，可用 Word 修改格式，{{户名}} 这类占位符保留即可。
-
-【颜色怎么看】
-· 每户一种颜色；管线实线、房屋轮廓虚线、标注到户名的归属线点线
-· 灰色 = 还没归属；红色文字 = 标注格式不对；一条线跨几户时按户分段着色
-· 户名角标：红 ! 有问题　绿 √ 已确认　紫 ? 待查
-· 小红圈：管线端点没接上，或标注没配上管线
-· 「按户/按状态」切换：按状态时 绿=已确认 黄=建议 红=有问题
-
-【列表快捷键】（先点一下列表）
-N 下一问题　回车 确认（以图为准）　B 关联刷　P 点选打断　X 以表为准　F1 本帮助
-
-【关联刷】（面板列表中按 B，或命令 HGB）
-先点目标户（户名、房屋或这户已有的管线/标注），然后：
-· 单击：归入当前户；已属当前户则移出
-· Shift+单击：只移出
-· F：划一条线，线穿过的全部归入　E：划线全部移出
-· S：换户（也可以直接点别户的户名）　C：确认本户　回车/Esc：结束
-
-【以图为准 / 以表为准】
-· 回车确认 = 以图为准：导出时把图纸数值写回 Excel。
-· 以表为准：把本户图上标注改成 Excel 的数值（单个标注直接改，多个时点选改哪个，没有则新建）。
-
-【打断】
-· 打断跨户管线：一条线上有几户的标注时，自动在接入点/拐点切开，红圈预览，确认后执行。
-· 点选打断：点一条线；只属一户的线可以自己点打断位置。
-· 都可以用 UNDO 撤销。
-
-【命令行】
-HG 面板　HGN 下一问题　HGK 确认　HGB 关联刷　HGD 打断　HGHELP 命令列表".Replace("\n", "\r\n").Replace("\r\r", "\r"),
+                Text = Hints.Help.Replace("\n", "\r\n").Replace("\r\r", "\r"),
                 BackColor = Color.White
             })
             {
@@ -621,7 +577,7 @@ HG 面板　HGN 下一问题　HGK 确认　HGB 关联刷　HGD 打断　HGHELP 
                 sum.Text = $"{s.M.H.Count} 户 · 已确认 {done} · 问题 {bads} · 未归户标注 {s.M.Unassigned.Count} · 缺口 {s.M.Gaps.Count}";
                 tip.SetToolTip(sum, $"共 {s.M.H.Count} 户，已确认 {done}，有问题 {bads}\n"
                     + $"未归户标注 {s.M.Unassigned.Count}，未配管线标注 {s.M.Orphans.Count}，格式不规范标注 {s.M.BadLabels.Count}，管线缺口 {s.M.Gaps.Count}\n\n"
-                    + "列表中：N 下一问题　回车 确认　B 关联刷　P 点选打断　X 以表为准　F1 帮助");
+                    + Hints.PanelKeys);
 
                 var cur = s.M.Of(s.Current);
                 if (cur == null) { hintTitle.Text = "选择一户开始检查"; hint.Text = "在列表中点一户，或按 N 跳到下一个问题户。鼠标停在按钮上可看说明，F1 看完整帮助。"; }
