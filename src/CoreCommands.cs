@@ -212,7 +212,7 @@ namespace JieHu
             // For an unsaved drawing the directory part can be empty, giving a relative default
             // path; ?? covers a null result.
             var def = System.IO.Path.GetDirectoryName(Doc.Name) ?? "";
-            def = System.IO.Path.Combine(def, "户管通成果", "工程汇总.xlsx");
+            def = System.IO.Path.Combine(def, "户管通成果", Output.SummaryName);
             var path = AskPath("选择成果保存位置（工程汇总.xlsx 所在文件夹）", "Excel 文件|*.xlsx", true, def);
             if (string.IsNullOrEmpty(path)) return;
             var dir = System.IO.Path.GetDirectoryName(path);
@@ -221,7 +221,7 @@ namespace JieHu
             var forceNew = mode != "W";
             var withDocs = mode != "Q";
             // 文件夹里已有工程汇总（很可能被人工改过）：让用户选择按哪边生成签证单
-            if (mode == "A" && System.IO.File.Exists(System.IO.Path.Combine(dir, "工程汇总.xlsx")))
+            if (mode == "A" && System.IO.File.Exists(System.IO.Path.Combine(dir, Output.SummaryName)))
             {
                 var kk = new PromptKeywordOptions("\n该文件夹已有工程汇总.xlsx（可能有人工修改）[按图重新生成并覆盖(Y)/保留表格，按表生成签证单(N)]", "Y N") { AllowNone = true };
                 // Enter keeps the existing table, so possible hand edits are not overwritten by

@@ -127,7 +127,7 @@ namespace JieHu
                     var rules = FromXml(File.ReadAllText(d.FileName, Encoding.UTF8));
                     // Only the count is checked. Anything other than six rules is rejected before
                     // the working set is touched.
-                    if (rules.Count != 6) throw new Exception("方案文件不完整");
+                    if (rules.Count != Kinds.Length) throw new Exception("方案文件不完整");
                     // The list is refilled in place, so holders of Rules or _rs keep seeing the
                     // same object.
                     _rs.Rules.Clear();

@@ -27,8 +27,8 @@ namespace JieHu
         readonly Func<LayerGuess.Guess> _guess;
 
         /// <summary>
-        /// Sets the row order of the list, so row 0 is Pipe. LoadScheme's check for six rules
-        /// matches the length of this array.
+        /// Sets the row order of the list, so row 0 is Pipe. LoadScheme checks a scheme's rule
+        /// count against the length of this array.
         /// </summary>
         static readonly FieldKind[] Kinds =
         {
