@@ -31,11 +31,11 @@ namespace JieHu
         static object _lwSaved;
 
         // ---------------- 瞬时叠加层(轮廓等) ----------------
-        static readonly List<Entity> _tr = new List<Entity>();
+        static readonly List<Entity> _transients = new List<Entity>();
         /// <summary>
         /// Counts only the Update and Highlight overlays, never the markers from ShowMarks.
         /// </summary>
-        public static int TransientCount => _tr.Count;
+        public static int TransientCount => _transients.Count;
 
         /// <summary>本次绘制的户界轮廓：顶点、线宽、是否已向户内内移</summary>
         public static readonly List<(List<Point2d> P, double W, bool Center)> Outlines =
@@ -293,20 +293,20 @@ namespace JieHu
             // 主绘制模式加入瞬时图形并登记，Clear 时统一擦除
             TransientManager.CurrentTransientManager.AddTransient(
                 e, TransientDrawingMode.Main, 128, new IntegerCollection());
-            _tr.Add(e);
+            _transients.Add(e);
         }
 
         public static void Clear()
         {
             var tm = TransientManager.CurrentTransientManager;
-            foreach (var e in _tr)
+            foreach (var e in _transients)
             {
                 try { tm.EraseTransient(e, new IntegerCollection()); } catch { }
                 // Disposed even when erasing threw, so the list never holds live entities after
                 // Clear.
                 e.Dispose();
             }
-            _tr.Clear();
+            _transients.Clear();
             Outlines.Clear();
             PieceCount = 0;
             OutlineDashed = 0;
@@ -462,7 +462,7 @@ namespace JieHu
                 d2.Color = col;
                 foreach (var pl in new Entity[] { h, d1, d2 })
                 {
-                    // These marks are drawn topmost and are not put in _tr. Clear and Update never
+                    // These marks are drawn topmost and are not put in _transients. Clear and Update never
                     // remove them; only disposing the returned object does.
                     tm.AddTransient(pl, TransientDrawingMode.DirectTopmost, 128, new IntegerCollection());
                     marks.Add(pl);

@@ -20,7 +20,7 @@ namespace JieHu
         /// Adjacency is filled from real endpoint contact only, not from labels.
         /// </summary>
         public List<PipeG> Adj = new List<PipeG>(); // 按实际端点连通
-        public int Ci; // 图例条目下标
+        public int Ci; // 颜色键（World.Key）
         public string NewHh; public int NewDn;  // 改标的户名 / 管径
         public NameG TopoHh; public double TopoDist; // 按连通结构推定的户名及其距离
         public PipeG Parent;
@@ -31,7 +31,7 @@ namespace JieHu
         public ObjectId Id; public string Text; public int Dn; public double L; // L = 米
         public Point2d C; public double Ang; public double Height;
         public PipeG Pipe;          // 归属的管线（可能为空）
-        public Tag Tag; public string NewHh; public int Ci;        // 记号 / 改标的户名 / 图例下标
+        public Tag Tag; public string NewHh; public int Ci;        // 记号 / 改标的户名 / 颜色键
     }
     /// <summary>户名标注。</summary>
     public class NameG
