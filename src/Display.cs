@@ -462,8 +462,8 @@ namespace JieHu
                 d2.Color = col;
                 foreach (var pl in new Entity[] { h, d1, d2 })
                 {
-                    // These marks are drawn topmost and are not put in _transients. Clear and Update never
-                    // remove them; only disposing the returned object does.
+                    // These marks are drawn topmost and are not put in _transients. Clear and Update
+                    // never remove them; only disposing the returned object does.
                     tm.AddTransient(pl, TransientDrawingMode.DirectTopmost, 128, new IntegerCollection());
                     marks.Add(pl);
                     // MarkCount counts live marks across all ShowMarks calls. The disposer
